@@ -1,7 +1,5 @@
-using Mimerex.API.Exceptions;
 using Microsoft.Data.SqlClient;
-using Mimerex.Global.Connection;
-using Mimerex.Global.Exceptions;
+using Mimerex.AssetWebService.Connection;
 using System;
 using System.Collections.Generic;
 using System.Data;
