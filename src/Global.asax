@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Mimerex.AssetWebService.Global" Language="C#" %>

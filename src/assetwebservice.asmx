@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="assetwebservice.asmx.cs" Class="Mimerex.AssetWebService.assetwebservice" %>
