@@ -133,9 +133,9 @@ namespace Mimerex.AssetWebService
                     using (var command =
                         new SqlCommand(@"select sPropertyValue from tProperty where sProperty = N'RestApi.Url'", connection))
                     {
-                        // A missing row or a non-string value yields null, which is then reported
-                        // as not found.
-                        restApiUrl = command.ExecuteScalar() as string;
+                        // A missing row or a non-string value yields an empty string, which is
+                        // then reported as not found.
+                        restApiUrl = command.ExecuteScalar() as string ?? string.Empty;
                     }
 
                 }
