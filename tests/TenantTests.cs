@@ -57,6 +57,7 @@ namespace Mimerex.AssetWebService.Tests
             Assert.Equal(new[] { "Fabrikam" }, Multitenant.AllProviders.Select(t => t.Organization));
             Assert.Equal(Catalog("ContosoAssets"), Multitenant.GetConnectionStringForTenantId(1));
             Assert.Equal("ContosoAssets", ConnectionStringHelper.GetDatabaseName(Multitenant.GetConnectionStringForDomain("contoso.localhost")));
+            Assert.Equal("", ConnectionStringHelper.GetDatabaseName("not a connection string"));
         }
 
         [Fact]
