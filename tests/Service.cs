@@ -19,7 +19,8 @@ namespace Mimerex.AssetWebService.Tests
         static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(100) };
 
-        public static readonly string WebRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "src"));
+        public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+        public static readonly string WebRoot = Path.Combine(RepoRoot, "src");
         public static readonly string Installer = Path.Combine(WebRoot, "Installers", "MimerexAssetAgent.msi");
 
         /// <summary>Returns the method's result element (null when absent), or the soap:Fault element.</summary>

@@ -39,7 +39,7 @@ namespace Mimerex.AssetWebService.Tests
         public void ATenantWithoutTheSettingsGetsNothingAndAnErrorIsLogged()
         {
             TenantTests.AddTenant(40, "Northwind", "northwind.localhost", "NorthwindAssets");
-            TenantTests.Execute("NorthwindAssets", File.ReadAllText(Path.Combine(Service.WebRoot, "..", "db", "tenant.sql")));
+            TenantTests.Execute("NorthwindAssets", File.ReadAllText(Path.Combine(Service.RepoRoot, "db", "tenant.sql")));
 
             string url = null;
             var log = NewTenantLogLines(() => url = Service.Call("northwind.localhost", "GetRestApiUrl").Value);
@@ -62,7 +62,7 @@ namespace Mimerex.AssetWebService.Tests
         public void GetAppVersionReadsTheInstallersVersionWhereAutoUpdateIsOn()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Service.Installer));
-            var wixl = Process.Start(new ProcessStartInfo("wixl", $"-D Version=2.3.4 -o \"{Service.Installer}\" \"{Path.Combine(Service.WebRoot, "..", "stubs", "installer", "MimerexAssetAgent.wxs")}\"") { UseShellExecute = false });
+            var wixl = Process.Start(new ProcessStartInfo("wixl", $"-D Version=2.3.4 -o \"{Service.Installer}\" \"{Path.Combine(Service.RepoRoot, "stubs", "installer", "MimerexAssetAgent.wxs")}\"") { UseShellExecute = false });
             wixl.WaitForExit();
             Assert.Equal(0, wixl.ExitCode);
 

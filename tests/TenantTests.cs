@@ -115,7 +115,7 @@ namespace Mimerex.AssetWebService.Tests
         {
             var cache = new TenantCache(() => Catalog("NoTenantList"));
             Assert.Throws<SqlException>(() => cache.Tenants);
-            Execute("NoTenantList", System.IO.File.ReadAllText(System.IO.Path.Combine(Service.WebRoot, "..", "db", "tenants.sql")));
+            Execute("NoTenantList", System.IO.File.ReadAllText(System.IO.Path.Combine(Service.RepoRoot, "db", "tenants.sql")));
             Assert.Empty(cache.Tenants);
         }
     }
