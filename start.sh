@@ -20,7 +20,8 @@ dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14333 "$RUN/sql" \
   MimerexTenants=db/tenants.sql MimerexTenants=stubs/sample/tenants.sql \
   ContosoAssets=db/tenant.sql ContosoAssets=stubs/sample/contoso.sql \
   FabrikamAssets=db/tenant.sql FabrikamAssets=stubs/sample/fabrikam.sql > "$RUN/sql.log" 2>&1 &
-until grep -q listening "$RUN/sql.log"; do sleep 0.2; done
+SQL=$!
+until grep -q listening "$RUN/sql.log"; do kill -0 $SQL 2>/dev/null || { cat "$RUN/sql.log"; exit 1; }; sleep 0.2; done
 
 MONO_IOMAP=all fastcgi-mono-server4 --applications=/:"$ROOT/src" --socket=tcp:127.0.0.1:9000 > "$RUN/fastcgi.log" 2>&1 &
 
