@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Xml;
 using System.Collections.Generic;
 
@@ -154,12 +155,14 @@ namespace Mimerex.AssetWebService
                 switch (DataType)
                 {
                     case SqlDbType.BigInt:
+                    case SqlDbType.Decimal:
                     case SqlDbType.Float:
                     case SqlDbType.Int:
                     case SqlDbType.TinyInt:
-                        // Numbers are passed through only if every character is a digit, sign,
-                        // separator or exponent letter, e.g. "-1.5e3" passes and "1;drop" throws.
-                        return CheckSqlLiteral(string.Format("{0}", Value), "0123456789+-.,eE");
+                        // Numbers are written in the invariant culture and passed through only if
+                        // every character is a digit, sign, decimal point or exponent letter, e.g.
+                        // "-1.5e3" passes while "1,5" and "1;drop" throw.
+                        return CheckSqlLiteral(string.Format(CultureInfo.InvariantCulture, "{0}", Value), "0123456789+-.eE");
                     case SqlDbType.NVarChar:
                         return "N'" + Value.ToString().Replace("'", "''") + "'";
                     case SqlDbType.VarChar:
@@ -174,9 +177,8 @@ namespace Mimerex.AssetWebService
                         // {ts'2020-01-02 03:04:05'}.
                         return string.Format("{{ts'{0:yyyy-MM-dd HH:mm:ss}'}}", XmlConvert.ToDateTime(Value.ToString(),"yyyy-MM-dd'T'HH:mm:ss"));
                     case SqlDbType.Date:
-                        // A date that fails to parse is not rejected; it becomes
-                        // DateTime.MinValue, giving {d'0001-01-01'}.
-                        DateTime.TryParse(Value.ToString(), out DateTime val);
+                        // A date that fails to parse throws.
+                        DateTime val = DateTime.Parse(Value.ToString());
                         return string.Format("{{d'{0:yyyy-MM-dd}'}}", val);
                     case SqlDbType.Image:
                     case SqlDbType.VarBinary:
@@ -262,6 +264,8 @@ namespace Mimerex.AssetWebService
                     return SqlDbType.UniqueIdentifier;
                 case "i8":
                     return SqlDbType.BigInt;
+                case "number":
+                    return SqlDbType.Decimal;
                 case "ui1":
                     return SqlDbType.TinyInt;
                 default:
@@ -289,14 +293,14 @@ namespace Mimerex.AssetWebService
                 case SqlDbType.Decimal:
                 case SqlDbType.Int:
                 case SqlDbType.TinyInt:
-                    strVal = string.Format("{0}", value);
+                    strVal = string.Format(CultureInfo.InvariantCulture, "{0}", value);
                     break;
                 case SqlDbType.NVarChar:
                 case SqlDbType.VarChar:
                     strVal = XmlEncode(value.ToString()) ?? "";
                     break;
                 case SqlDbType.Float:
-                    strVal = string.Format("{0}", value);
+                    strVal = string.Format(CultureInfo.InvariantCulture, "{0}", value);
                     break;
                 case SqlDbType.DateTime:
                     // DateTime and Date values must already be DateTime objects, otherwise the
@@ -338,7 +342,7 @@ namespace Mimerex.AssetWebService
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("<s:AttributeType");
             sb.Append(" name='" + Name + "'");
-            if (DbName != Name) sb.Append(" rs:name='" + DbName + "'");
+            if (DbName != Name) sb.Append(" rs:name='" + XmlEncode(DbName) + "'");
             // rs:number is one-based in the XML while Index is zero-based, e.g. Index 0 is written
             // as rs:number='1'.
             sb.Append(string.Format(" rs:number='{0}'",Index + 1));
@@ -347,9 +351,9 @@ namespace Mimerex.AssetWebService
             // Base catalog, table and column are written only when the column has a base table.
             if (BaseTable.Length > 0)
             {
-                sb.Append(" rs:basecatalog='" + BaseCatalog + "'");
-                sb.Append(" rs:basetable='" + BaseTable + "'");
-                sb.Append(" rs:basecolumn='" + BaseColumn + "'");
+                sb.Append(" rs:basecatalog='" + XmlEncode(BaseCatalog) + "'");
+                sb.Append(" rs:basetable='" + XmlEncode(BaseTable) + "'");
+                sb.Append(" rs:basecolumn='" + XmlEncode(BaseColumn) + "'");
             }
             if (IsKey) sb.Append(" rs:keycolumn='true'");
             if (IsHidden) sb.Append(" rs:hidden='true'");

@@ -53,6 +53,20 @@ namespace Mimerex.AssetWebService.Tests
             Assert.Equal("'{7d3c6a52-1f0e-4b8a-9c2d-5e4f3a2b1c0d}'", id.SqlFormatedValue);
             id.Value = "x' or 1=1";
             Assert.ThrowsAny<Exception>(() => id.SqlFormatedValue);
+            number.Value = "1,5";
+            Assert.ThrowsAny<Exception>(() => number.SqlFormatedValue);
+            var ratio = FromSchemaRow(5, "Ratio", "float");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                ratio.Value = 1.5;
+                Assert.Equal("1.5", ratio.SqlFormatedValue);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
             text.Value = DBNull.Value;
             Assert.Equal("null", text.SqlFormatedValue);
             Assert.Throws<Exception>(() => FromSchemaRow(4, "Odd", "notatype"));
@@ -109,6 +123,11 @@ namespace Mimerex.AssetWebService.Tests
             Assert.Equal(SqlDbType.VarChar, text.DataType);
             Assert.True(text.IsNullable);
             Assert.Throws<Exception>(() => FromXml("<s:AttributeType name='c0'><s:datatype dt:type='blob'/></s:AttributeType>", out row));
+
+            var price = FromXml(FromSchemaRow(0, "Price", "decimal").GetAttributeTypeXmlElement(), out row);
+            Assert.Equal(SqlDbType.Decimal, price.DataType);
+            price.Value = "12.50";
+            Assert.Equal("12.50", price.SqlFormatedValue);
         }
     }
 }
