@@ -42,9 +42,9 @@ namespace Mimerex.AssetWebService
                 // the match case-insensitive; the datalength checks reject values that differ only
                 // in trailing spaces.
                 cmd.Parameters.Add("@name", SqlDbType.NVarChar, 255).Value = computerName.ToLower();
-                // A null short name leaves @shortname null, so that branch of the where clause
-                // never matches and only the full name is searched.
-                cmd.Parameters.Add("@shortname", SqlDbType.NVarChar, 255).Value = computerNameWithoutDomain?.ToLower();
+                // A null short name is sent as SQL NULL, so that branch of the where clause never
+                // matches and only the full name is searched.
+                cmd.Parameters.Add("@shortname", SqlDbType.NVarChar, 255).Value = (object)computerNameWithoutDomain?.ToLower() ?? DBNull.Value;
 
                 using (SqlDataReader rdr = cmd.ExecuteReader())
                 {
