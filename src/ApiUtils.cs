@@ -44,10 +44,12 @@ namespace Mimerex.AssetWebService
                 context.Transaction = null;
                 SetContext(context);
 
-                context.AfterCommitAction?.Invoke();
-                // Actions are cleared after running so a later commit does not run them again.
+                // Actions are taken off the context before they run, so a later commit does not
+                // run them again when one throws, and an action queued while they run is kept.
+                var afterCommitAction = context.AfterCommitAction;
                 context.AfterCommitAction = null;
                 SetContext(context);
+                afterCommitAction?.Invoke();
             }
         }
 
