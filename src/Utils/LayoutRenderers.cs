@@ -135,6 +135,7 @@ namespace Mimerex.AssetWebService.Utils
                 if ((string)item.Key == DividerMark && (string)item.Value == DividerMark)
                 {
                     builder.Append("---------------------------");
+                    builder.Append(Environment.NewLine);
                     continue;
                 }
 
