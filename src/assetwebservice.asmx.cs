@@ -69,7 +69,11 @@ namespace Mimerex.AssetWebService
                         }
                     }
                 }
-                catch (InstallerException) { }
+                catch (InstallerException exception)
+                {
+                    // A damaged installer is logged and leaves the response empty.
+                    tenantLog.Error(exception, "GetAppVersion – app name {AppName}.", appName);
+                }
 
             }
             catch (Exception exception)
@@ -98,11 +102,13 @@ namespace Mimerex.AssetWebService
                 {
                     // The whole file is loaded into memory; the cast to int limits this to files
                     // under 2 GB.
-                    FileStream fs = new FileStream(msiVersionFile, FileMode.Open, FileAccess.Read);
-                    BinaryReader br = new BinaryReader(fs);
-                    response = br.ReadBytes((int)fs.Length);
-                    br.Close();
-                    fs.Close();
+                    using (FileStream fs = new FileStream(msiVersionFile, FileMode.Open, FileAccess.Read))
+                    using (BinaryReader br = new BinaryReader(fs))
+                    {
+                        response = br.ReadBytes((int)fs.Length);
+                        br.Close();
+                        fs.Close();
+                    }
                 }
             }
             catch (Exception exception)
