@@ -106,8 +106,6 @@ namespace Mimerex.AssetWebService
                     using (BinaryReader br = new BinaryReader(fs))
                     {
                         response = br.ReadBytes((int)fs.Length);
-                        br.Close();
-                        fs.Close();
                     }
                 }
             }
