@@ -401,7 +401,7 @@ namespace Mimerex.AssetWebService
         private static byte[] CompressData(byte[] data)
         {
             MemoryStream cs = new MemoryStream();
-            byte[] lenBytes = BitConverter.GetBytes((Int32)data.Length);
+            byte[] lenBytes = BitConverter.GetBytes(data.Length);
             cs.Write(lenBytes, 0, lenBytes.Length);
             using (DeflateStream ds = new DeflateStream(cs, CompressionLevel.Fastest))
             {
@@ -414,7 +414,7 @@ namespace Mimerex.AssetWebService
         private static async Task<byte[]> CompressDataAsync(byte[] data, CancellationToken token)
         {
             MemoryStream cs = new MemoryStream();
-            byte[] lenBytes = BitConverter.GetBytes((Int32)data.Length);
+            byte[] lenBytes = BitConverter.GetBytes(data.Length);
             cs.Write(lenBytes, 0, lenBytes.Length);
             using (DeflateStream ds = new DeflateStream(cs, CompressionLevel.Fastest))
             {
