@@ -353,10 +353,10 @@ namespace Mimerex.AssetWebService
         }
         private void CreateRootElement(StreamWriter sw)
         {
-            var dummyList = new List<string>();
+            var namespaceDeclarations = new List<string>();
             foreach (string key in Namespaces.Keys)
-                dummyList.Add("xmlns:" + key + "='" + Namespaces[key] + "'");
-            sw.Write("<xml " + string.Join(" ", dummyList) + ">");
+                namespaceDeclarations.Add("xmlns:" + key + "='" + Namespaces[key] + "'");
+            sw.Write("<xml " + string.Join(" ", namespaceDeclarations) + ">");
         }
 
         public static int ExecuteQuery(byte[] compressedQueryText, SqlConnection con, int commandTimeout)
