@@ -25,7 +25,7 @@ namespace Mimerex.AssetWebService
         public static Computer GetComputerByName(SqlConnection con, string computerName, string computerNameWithoutDomain = null)
         {
             Computer result = null;
-            using (SqlCommand cmd = new Microsoft.Data.SqlClient.SqlCommand(@"
+            using (SqlCommand cmd = new Microsoft.Data.SqlClient.SqlCommand($@"
                 select 
                     n.intNodeId, 
                     n.IsHidden,
@@ -33,7 +33,7 @@ namespace Mimerex.AssetWebService
                 from tblNode n
                     join tblClass c on c.intClassId=n.lintClassId and c.bComputer=1
                     join tblProperty p on p.lintNodeId=n.intNodeId and p.ParentNodeId is null
-                    join tblKind k on k.intKindId=p.lintKindId and k.intKindCode=3
+                    join tblKind k on k.intKindId=p.lintKindId and k.intKindCode={(int)PropertyKindCode.ComputerName}
                 where (lower(p.txtValue)=@name and datalength(@name)=datalength(p.txtValue))
                     or (lower(p.txtValue)=@shortname and datalength(@shortname)=datalength(p.txtValue))
                 order by n.IsActive desc, p.txtValue desc", con))
