@@ -42,7 +42,6 @@ namespace Mimerex.AssetWebService
                 // Transaction is cleared before the after-commit actions run, so code they call
                 // sees no open transaction.
                 context.Transaction = null;
-                SetContext(context);
 
                 // Actions are taken off the context before they run, so a later commit does not
                 // run them again when one throws, and an action queued while they run is kept.
