@@ -291,6 +291,7 @@ namespace Mimerex.AssetWebService
                 case SqlDbType.BigInt:
                 case SqlDbType.Bit:
                 case SqlDbType.Decimal:
+                case SqlDbType.Float:
                 case SqlDbType.Int:
                 case SqlDbType.TinyInt:
                     strVal = string.Format(CultureInfo.InvariantCulture, "{0}", value);
@@ -298,9 +299,6 @@ namespace Mimerex.AssetWebService
                 case SqlDbType.NVarChar:
                 case SqlDbType.VarChar:
                     strVal = XmlEncode(value.ToString()) ?? "";
-                    break;
-                case SqlDbType.Float:
-                    strVal = string.Format(CultureInfo.InvariantCulture, "{0}", value);
                     break;
                 case SqlDbType.DateTime:
                     // DateTime and Date values must already be DateTime objects, otherwise the
